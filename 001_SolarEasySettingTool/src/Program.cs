@@ -23,14 +23,16 @@ namespace SolarEasySettingTool
             {
                 new PV_Capacity_Adjustment_Tool().Show();
             }
-            Application.Idle += delegate
-            {
-                if (Application.OpenForms.Count == 0)
-                {
-                    Application.ExitThread();
-                }
-            };
+            Application.Idle += ExitWhenNoWindowIsLeft;
             Application.Run();
+        }
+
+        private static void ExitWhenNoWindowIsLeft(object sender, EventArgs e)
+        {
+            if (Application.OpenForms.Count == 0)
+            {
+                Application.ExitThread();
+            }
         }
     }
 }
