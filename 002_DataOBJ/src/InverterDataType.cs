@@ -5,7 +5,7 @@ using System.Data.OleDb;
 namespace DataOBJ
 {
     // 型號資料結構設定
-    class InverterDataType:DataCenter
+    public class InverterDataType:DataCenter
     {
         private float M_OutputPower = 0;
         private float M_ACVolA = 0;
@@ -390,9 +390,8 @@ namespace DataOBJ
                 // An aggregate query with no WHERE matches still returns one row of nulls, so
                 // Rows[0] exists. Each null column reads back as an empty string below.
                 adp.Fill(ds, "MyTableName");
-                // The five-minute averages from this method are written into the table with the
-                // "H" suffix.
-                query = "Insert Into [" + MyTableName + "H] ([Date],[OutputPower],[ACVolPhaseA],[ACVolPhaseB],[ACVolPhaseC],[ACFrequency],[ACOutputCurrentA],[ACOutputCurrentB],[ACOutputCurrentC],[DC1InputVol],[DC2InputVol],[DC1InputCurrent],[DC2InputCurrent],[DCBusPositiveVol],[DCBusNegativeVol],[InternalTemper],[HeatSinkTemper],[InputPowerA],[InputPowerB],[TotalOutputPower]";
+                // The five-minute averages go to the table with the "M" suffix, as in AddToBankM.
+                query = "Insert Into [" + MyTableName + "M] ([Date],[OutputPower],[ACVolPhaseA],[ACVolPhaseB],[ACVolPhaseC],[ACFrequency],[ACOutputCurrentA],[ACOutputCurrentB],[ACOutputCurrentC],[DC1InputVol],[DC2InputVol],[DC1InputCurrent],[DC2InputCurrent],[DCBusPositiveVol],[DCBusNegativeVol],[InternalTemper],[HeatSinkTemper],[InputPowerA],[InputPowerB],[TotalOutputPower]";
                 query += ",[DC3InputVol],[DC4InputVol],[DC3InputCurrent],[DC4InputCurrent],[InputPowerC],[InputPowerD]) ";
                 query += " Values(@date,@OutputPower,@ACVolPhaseA,@ACVolPhaseB,@ACVolPhaseC,@ACFrequency,@ACOutCurrA,@ACOutCurrB,@ACOutCurrC,@DCInputVolA,@DCInputVolB,@DCInputCurrA,@DCInputCurrB,@DCBusPosVol,@DCBusNegaVol,@InternalTemp,@HeatSinkTemp,@InputPowerA,@InputPowerB,@TotalOutPower";
                 query += ",@DCInputVolC,@DCInputVolD,@DCInputCurrC,@DCInputCurrD,@InputPowerC,@InputPowerD";
