@@ -93,15 +93,13 @@ namespace System.Data.OleDb
 
     public sealed class OleDbParameter
     {
+        /// <summary>SQLite takes the value as it comes, so the type is not kept.</summary>
         public OleDbParameter(string name, OleDbType dataType)
         {
             ParameterName = name;
-            OleDbType = dataType;
         }
 
         public string ParameterName { get; }
-
-        public OleDbType OleDbType { get; }
 
         public object Value { get; set; }
     }
