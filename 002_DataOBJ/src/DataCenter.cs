@@ -66,7 +66,7 @@ namespace DataOBJ
             }
         }
 
-        // 初始化連線: conn stays open, because ClearDBData uses it without opening it.
+        // 初始化連線: conn is opened here; the methods that close it open it again when they need it.
         protected void InitDataBase(int Index, int DataType)
         {
             MyTableName = TableName(Index, DataType);

@@ -256,8 +256,11 @@ namespace DataOBJ
             // Day strings in "yyyy/MM/dd" sort the same way the dates do, which is why a text
             // comparison works as a date cutoff.
             DeleteTable1 = "Delete From " + MyTableName + " Where Format(date, 'yyyy/MM/dd')<'" + sDate.ToString("yyyy/MM/dd") +  "'";
-            // This command uses conn as it is, without opening it. conn must already be open,
-            // because an OleDbCommand on a closed connection throws.
+            // conn may have been closed by an earlier call, so it is opened here as in AddToBank.
+            if (conn.State == ConnectionState.Closed)
+            {
+                conn.Open();
+            }
             OleDbCommand DcmdTable = new OleDbCommand(DeleteTable1, conn);
             // The raw, "H" and "M" tables are purged in that order. A failure stops the method
             // before the later tables and the event log are purged.

@@ -138,17 +138,16 @@ namespace DataOBJ.Tests
             unit.AddEventToBank("Fault", "Unit six", 1, "OFF");
             string cutoff = DateTime.Today.AddDays(-30).ToString("yyyy/MM/dd", CultureInfo.InvariantCulture);
 
-            InverterDataType restarted = Db.Unit(6);
-            Assert.Throws<FormatException>(() => restarted.ClearDBData("thirty"));
+            Assert.Throws<FormatException>(() => unit.ClearDBData("thirty"));
             Assert.Equal(2, Db.Rows("Inverter1_6").Length);
-            restarted.ClearDBData("30");
+            unit.ClearDBData("30");
             foreach (string table in new[] { "Inverter1_6", "Inverter1_6M", "Inverter1_6H" })
             {
                 Assert.All(Db.Rows(table), r => Assert.StartsWith(cutoff, (string)r["Time"]));
                 Assert.NotEmpty(Db.Rows(table));
             }
             Assert.Contains(Db.Rows("AllEvent"), r => (string)r["MachineName"] == "Unit six");
-            restarted.ClearDBData("-1");
+            unit.ClearDBData("-1");
             Assert.Empty(Db.Rows("AllEvent"));
         }
     }
