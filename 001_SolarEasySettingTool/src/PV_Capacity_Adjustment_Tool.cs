@@ -652,8 +652,8 @@ namespace SolarEasySettingTool
                     if (progressBar1.Value < 100)
                     {
                         progessCounter++;
-                        // Each unit adds ceil(100/N), and the last unit forces exactly 100 so
-                        // rounding cannot overflow. For example, N=3 gives 34, 68, then 100.
+                        // Each unit adds floor(100/N), which stays under 100 until the last
+                        // unit forces exactly 100. For example, N=3 gives 33, 66, then 100.
                         double tmp = 100.0 / NumofMach;
                         if (progessCounter == NumofMach)
                         {
@@ -664,7 +664,7 @@ namespace SolarEasySettingTool
                         }
                         else
                         {
-                            progressBar1.Value += Convert.ToInt16(Math.Ceiling(tmp));
+                            progressBar1.Value += Convert.ToInt16(Math.Floor(tmp));
                         }
                     }
                     MainStep = 0;

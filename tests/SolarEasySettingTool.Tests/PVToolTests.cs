@@ -44,6 +44,20 @@ namespace SolarEasySettingTool.Tests
         }
 
         [Fact]
+        public void Load_OfFourteenUnitsFillsTheBarOnlyAtTheLast()
+        {
+            using (Bench bench = new Bench())
+            {
+                bench.WriteSetting("PORT,14,1,2,3,4,5,6,7,8,9,10,11,12,13,14", "PORT,1");
+                PV_Capacity_Adjustment_Tool tool = new PV_Capacity_Adjustment_Tool();
+                ((Timer)Bench.Field(tool, "Maintimer")).Interval = 50;
+                tool.Show();
+                bench.Pump(() => bench.Messages.Contains("Load OK!"));
+                Assert.Equal(14, Rows(tool).Count(r => r.label10.Text == "Disconnected"));
+            }
+        }
+
+        [Fact]
         public void Load_BadCrcReplyShowsDisconnected()
         {
             using (Bench bench = new Bench())
