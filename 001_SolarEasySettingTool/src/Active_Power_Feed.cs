@@ -277,14 +277,16 @@ namespace SolarEasySettingTool
                     {
                         if (CheckCRC(receive))
                         {
-                            // Byte 6 is the low byte of the second register in the reply. If no
-                            // row of Mapping matches it, the current selection stays as it is.
+                            // Byte 6 is the low byte of the second register in the reply. A match
+                            // is selected and drawn; if no row of Mapping matches it, the current
+                            // selection and curve stay as they are.
                             int lsb_reg = Convert.ToInt16(receive[6]);
                             for (int i = 0; i < 31; i++)
                             {
                                 if (lsb_reg == Mapping[i, 1])
                                 {
                                     comboBox8.SelectedIndex = i;
+                                    DrawInit();
                                     break;
                                 }
                             }
@@ -479,6 +481,7 @@ namespace SolarEasySettingTool
             Pen LinePen = new Pen(Color.Gray, 1);
             Pen ActivePen = new Pen(Color.DarkBlue, 3);
             Canvas.DrawRectangle(BorderPen, rect);
+            WhiteBrush.Dispose();
             WhiteBrush = new SolidBrush(System.Drawing.Color.LightBlue);
             rect = new Rectangle(101, 11, 660, 240);
             Canvas.FillRectangle(WhiteBrush, rect);
@@ -541,7 +544,18 @@ namespace SolarEasySettingTool
                 Canvas.DrawLine(ActivePen, EndPoint + 100, 251, 761, 251);
             }
             
+            Canvas.Dispose();
+            BorderPen.Dispose();
+            LinePen.Dispose();
+            ActivePen.Dispose();
+            WhiteBrush.Dispose();
+            // The previous curve is released once the new one is shown.
+            Image OldImage = pictureBox1.Image;
             pictureBox1.Image = myBitmap;
+            if (OldImage != null)
+            {
+                OldImage.Dispose();
+            }
         }
 
         private void button1_Click(object sender, EventArgs e)
