@@ -472,19 +472,19 @@ namespace SolarEasySettingTool
             Graphics Canvas;
             Bitmap myBitmap = new Bitmap(pictureBox1.Width, pictureBox1.Height);
             Canvas = Graphics.FromImage(myBitmap);
-            SolidBrush WhiteBrush = new SolidBrush(System.Drawing.Color.AliceBlue);
+            SolidBrush BackgroundBrush = new SolidBrush(System.Drawing.Color.AliceBlue);
             Rectangle rect = new Rectangle(0, 0, pictureBox1.Width, pictureBox1.Height);
-            Canvas.FillRectangle(WhiteBrush, rect);
+            Canvas.FillRectangle(BackgroundBrush, rect);
             // 畫外框
             rect = new Rectangle(100, 11, 660, 240);
             Pen BorderPen = new Pen(Color.DarkBlue, 1);
             Pen LinePen = new Pen(Color.Gray, 1);
             Pen ActivePen = new Pen(Color.DarkBlue, 3);
             Canvas.DrawRectangle(BorderPen, rect);
-            WhiteBrush.Dispose();
-            WhiteBrush = new SolidBrush(System.Drawing.Color.LightBlue);
+            BackgroundBrush.Dispose();
+            BackgroundBrush = new SolidBrush(System.Drawing.Color.LightBlue);
             rect = new Rectangle(101, 11, 660, 240);
-            Canvas.FillRectangle(WhiteBrush, rect);
+            Canvas.FillRectangle(BackgroundBrush, rect);
 
             //畫X與Y軸刻度
             //畫橫線
@@ -548,7 +548,7 @@ namespace SolarEasySettingTool
             BorderPen.Dispose();
             LinePen.Dispose();
             ActivePen.Dispose();
-            WhiteBrush.Dispose();
+            BackgroundBrush.Dispose();
             // The previous curve is released once the new one is shown.
             Image OldImage = pictureBox1.Image;
             pictureBox1.Image = myBitmap;

@@ -140,8 +140,8 @@ namespace SolarEasySettingTool
 
         private void PV_Capacity_Adj_Setting_FormClosed(object sender, FormClosedEventArgs e)
         {
-            PV_Capacity_Adjustment_Tool tmp = new PV_Capacity_Adjustment_Tool();
-            tmp.Show();
+            PV_Capacity_Adjustment_Tool tool = new PV_Capacity_Adjustment_Tool();
+            tool.Show();
         }
     }
 }

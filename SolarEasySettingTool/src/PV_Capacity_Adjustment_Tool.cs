@@ -35,7 +35,7 @@ namespace SolarEasySettingTool
         private Panel panel1;
         private Panel panel2;
         private PV_Capacity_Adj_Setting PVCapaSetting;
-        private int progessCounter = 0;
+        private int progressCounter = 0;
         private ProgressBar progressBar1;
         private int SlaveNum = 1;
         private Timer timer1;
@@ -350,7 +350,7 @@ namespace SolarEasySettingTool
             if (Reload == false)
             {
                 CapacityCon = new CapacityContent[NumofMach];
-                progessCounter = 0;
+                progressCounter = 0;
                 for (int i = 0; i < NumofMach; i++)
                 {
                     CapacityCon[i] = new CapacityContent();
@@ -385,7 +385,7 @@ namespace SolarEasySettingTool
             else
             {
                 progressBar1.Value = 0;
-                progessCounter = 0;
+                progressCounter = 0;
             }
             // The previous link is closed before a new one is opened on the same port.
             if (ConnectObj != null)
@@ -651,11 +651,11 @@ namespace SolarEasySettingTool
                     // leave it alone until a reload resets it.
                     if (progressBar1.Value < 100)
                     {
-                        progessCounter++;
+                        progressCounter++;
                         // Each unit adds floor(100/N), which stays under 100 until the last
                         // unit forces exactly 100. For example, N=3 gives 33, 66, then 100.
                         double tmp = 100.0 / NumofMach;
-                        if (progessCounter == NumofMach)
+                        if (progressCounter == NumofMach)
                         {
                             progressBar1.Value = 100;
                             // Hands off to timer1, which re-enables the controls about a second
@@ -818,8 +818,8 @@ namespace SolarEasySettingTool
         private void button6_Click(object sender, EventArgs e)
         {
             Close();
-            PV_Capacity_Adj_Setting tmp = new PV_Capacity_Adj_Setting();
-            tmp.Show();
+            PV_Capacity_Adj_Setting settingForm = new PV_Capacity_Adj_Setting();
+            settingForm.Show();
         }
         /// <summary>
         /// Snapshots every row's index, slave ID and new target, then lets WriteTimer walk the rows
