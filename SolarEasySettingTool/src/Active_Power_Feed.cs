@@ -261,8 +261,7 @@ namespace SolarEasySettingTool
             switch (stage) 
             {
                 case 0:
-                    byte[] tmp = new byte[0];
-                    byte[] send = MakeSendByte("Read CF", SlaveNum, tmp);
+                    byte[] send = MakeSendByte("Read CF", SlaveNum, new byte[0]);
                     ConnectObj.SetCommand(send);
                     stage = 1;
                     break;
@@ -280,7 +279,7 @@ namespace SolarEasySettingTool
                             // Byte 6 is the low byte of the second register in the reply. A match
                             // is selected and drawn; if no row of Mapping matches it, the current
                             // selection and curve stay as they are.
-                            int lsb_reg = Convert.ToInt16(receive[6]);
+                            int lsb_reg = receive[6];
                             for (int i = 0; i < 31; i++)
                             {
                                 if (lsb_reg == Mapping[i, 1])
@@ -309,12 +308,12 @@ namespace SolarEasySettingTool
                     byte[] Data = new byte[4];
                     // The largest value is 24366, and 24366 / 256 = 95 (0x5F), so both bytes fit
                     // in Convert.ToByte.
-                    Data[0] = Convert.ToByte(Math.Floor((double)Mapping[comboBox8.SelectedIndex, 0] / 256.0));
-                    Data[1] = Convert.ToByte(Math.Floor((double)Mapping[comboBox8.SelectedIndex, 0] % 256.0));
+                    Data[0] = Convert.ToByte(Math.Floor(Mapping[comboBox8.SelectedIndex, 0] / 256.0));
+                    Data[1] = Convert.ToByte(Math.Floor(Mapping[comboBox8.SelectedIndex, 0] % 256.0));
                     // The high byte of the second register is always sent as 0. Column 1 only
                     // holds values below 256.
-                    Data[2] = Convert.ToByte(0);
-                    Data[3] = Convert.ToByte(Math.Floor((double)Mapping[comboBox8.SelectedIndex, 1] % 256.0));
+                    Data[2] = 0;
+                    Data[3] = Convert.ToByte(Math.Floor(Mapping[comboBox8.SelectedIndex, 1] % 256.0));
                     send = MakeSendByte("Write CF", SlaveNum, Data);
                     ConnectObj.SetCommand(send);
                     stage = 3;
@@ -431,18 +430,13 @@ namespace SolarEasySettingTool
                 long crcnum;
                 long crcnum2;
                 long crcnum3;
-                byte[] tmp = new byte[checkmsg.Length];
                 crcnum2 = checkmsg[checkmsg.Length - 2];
                 crcnum3 = checkmsg[checkmsg.Length - 1];
-                for (int i = 0; i < checkmsg.Length; i++)
-                {
-                    tmp[i] = checkmsg[i];
-                }
                 crcnum = crcnum3 * 256 + crcnum2;
                 long ffff = 0xFFFF;
-                for (int i = 0; i < tmp.Length - 2; i++)
+                for (int i = 0; i < checkmsg.Length - 2; i++)
                 {
-                    ffff ^= tmp[i];
+                    ffff ^= checkmsg[i];
                     for (int j = 0; j < 8; j++)
                     {
                         if (ffff % 2 != 0)

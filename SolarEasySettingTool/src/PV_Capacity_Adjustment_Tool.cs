@@ -64,22 +64,22 @@ namespace SolarEasySettingTool
         {
             this.components = new System.ComponentModel.Container();
             System.ComponentModel.ComponentResourceManager resources = new System.ComponentModel.ComponentResourceManager(typeof(PV_Capacity_Adjustment_Tool));
-            groupBox1 = new System.Windows.Forms.GroupBox();;
-            button1 = new System.Windows.Forms.Button();;
-            comboBox9 = new System.Windows.Forms.ComboBox();;
-            label1 = new System.Windows.Forms.Label();;
-            panel1 = new System.Windows.Forms.Panel();;
-            label4 = new System.Windows.Forms.Label();;
-            label3 = new System.Windows.Forms.Label();;
-            label2 = new System.Windows.Forms.Label();;
-            label5 = new System.Windows.Forms.Label();;
-            button6 = new System.Windows.Forms.Button();;
+            groupBox1 = new System.Windows.Forms.GroupBox();
+            button1 = new System.Windows.Forms.Button();
+            comboBox9 = new System.Windows.Forms.ComboBox();
+            label1 = new System.Windows.Forms.Label();
+            panel1 = new System.Windows.Forms.Panel();
+            label4 = new System.Windows.Forms.Label();
+            label3 = new System.Windows.Forms.Label();
+            label2 = new System.Windows.Forms.Label();
+            label5 = new System.Windows.Forms.Label();
+            button6 = new System.Windows.Forms.Button();
             Maintimer = new System.Windows.Forms.Timer(this.components);
-            button2 = new System.Windows.Forms.Button();;
-            groupBox2 = new System.Windows.Forms.GroupBox();;
-            panel2 = new System.Windows.Forms.Panel();;
-            label6 = new System.Windows.Forms.Label();;
-            progressBar1 = new System.Windows.Forms.ProgressBar();;
+            button2 = new System.Windows.Forms.Button();
+            groupBox2 = new System.Windows.Forms.GroupBox();
+            panel2 = new System.Windows.Forms.Panel();
+            label6 = new System.Windows.Forms.Label();
+            progressBar1 = new System.Windows.Forms.ProgressBar();
             timer1 = new System.Windows.Forms.Timer(this.components);
             WriteTimer = new System.Windows.Forms.Timer(this.components);
             groupBox1.SuspendLayout();
@@ -491,7 +491,7 @@ namespace SolarEasySettingTool
                         CapaStep = 2;
                         break;
                     case 2:
-                        byte[] receive = ConnectObj.GetReceive();
+                        ConnectObj.GetReceive();
                         CapaStep = 3;
                         break;
                     case 3:
@@ -520,7 +520,7 @@ namespace SolarEasySettingTool
                                 CapacityCon[WriteIndex].label10.ForeColor = Color.Blue;
                                 // The register value is big-endian in bytes 3 and 4 of the read
                                 // reply. For example, 0x00, 0x5F shows as "95%".
-                                CapacityCon[WriteIndex].label10.Text = Convert.ToInt16(Convert.ToInt16(receive2[3]) * 256 + Convert.ToInt16(receive2[4])).ToString() + "%";
+                                CapacityCon[WriteIndex].label10.Text = Convert.ToInt16(receive2[3] * 256 + receive2[4]).ToString() + "%";
                             }
                             else
                             {
@@ -637,7 +637,7 @@ namespace SolarEasySettingTool
                             CapacityCon[MachineIndex - 1].label10.ForeColor = Color.Blue;
                             // Same decoding as the write read-back: (receive[3] * 256 +
                             // receive[4]) percent.
-                            CapacityCon[MachineIndex - 1].label10.Text = Convert.ToInt16(Convert.ToInt16(receive[3]) * 256 + Convert.ToInt16(receive[4])).ToString() + "%";
+                            CapacityCon[MachineIndex - 1].label10.Text = Convert.ToInt16(receive[3] * 256 + receive[4]).ToString() + "%";
                         }
                         else
                         {
@@ -654,7 +654,6 @@ namespace SolarEasySettingTool
                         progressCounter++;
                         // Each unit adds floor(100/N), which stays under 100 until the last
                         // unit forces exactly 100. For example, N=3 gives 33, 66, then 100.
-                        double tmp = 100.0 / NumofMach;
                         if (progressCounter == NumofMach)
                         {
                             progressBar1.Value = 100;
@@ -664,7 +663,7 @@ namespace SolarEasySettingTool
                         }
                         else
                         {
-                            progressBar1.Value += Convert.ToInt16(Math.Floor(tmp));
+                            progressBar1.Value += Convert.ToInt16(Math.Floor(100.0 / NumofMach));
                         }
                     }
                     MainStep = 0;
@@ -683,20 +682,15 @@ namespace SolarEasySettingTool
             try
             {
                 long crcsrc, crc1, crc2;
-                byte[] tmp = new byte[checkmsg.Length];
                 crc1 = checkmsg[checkmsg.Length - 2];
                 crc2 = checkmsg[checkmsg.Length - 1];
-                for (int i = 0; i < checkmsg.Length; i++)
-                {
-                    tmp[i] = checkmsg[i];
-                }
                 // Rebuilds the received CRC as high*256+low. For example, bytes 0x34, 0x12 give
                 // 0x1234.
                 crcsrc = crc2 * 256 + crc1;
                 long CheckCrc = 65535;
-                for (int x = 0; x < tmp.Length - 2; x++)
+                for (int x = 0; x < checkmsg.Length - 2; x++)
                 {
-                    CheckCrc = CheckCrc ^ tmp[x];
+                    CheckCrc = CheckCrc ^ checkmsg[x];
                     for (int i = 0; i < 8; i++)
                     {
                         if (CheckCrc % 2 != 0)
@@ -732,20 +726,20 @@ namespace SolarEasySettingTool
             {
                 message = new byte[8];
                 message[0] = Convert.ToByte(SlaveID);
-                message[1] = Convert.ToByte(0x03);
-                message[2] = Convert.ToByte(0xCF);
-                message[3] = Convert.ToByte(0x16);
-                message[4] = Convert.ToByte(0x00);
-                message[5] = Convert.ToByte(0x01);
+                message[1] = 0x03;
+                message[2] = 0xCF;
+                message[3] = 0x16;
+                message[4] = 0x00;
+                message[5] = 0x01;
             }
             else
             {
                 message = new byte[8];
                 message[0] = Convert.ToByte(SlaveID);
-                message[1] = Convert.ToByte(100);
-                message[2] = Convert.ToByte(0xCF);
-                message[3] = Convert.ToByte(0x16);
-                message[4] = Convert.ToByte(0x00);
+                message[1] = 0x64;
+                message[2] = 0xCF;
+                message[3] = 0x16;
+                message[4] = 0x00;
                 // Convert.ToByte throws for values outside 0..255. The all-units path clamps to
                 // 0..100 before reaching here.
                 message[5] = Convert.ToByte(percentage);
