@@ -264,13 +264,13 @@ namespace DataOBJ
             OleDbCommand DcmdTable = new OleDbCommand(DeleteTable1, conn);
             // The raw, "H" and "M" tables are purged in that order. A failure stops the method
             // before the later tables and the event log are purged.
-            int i = DcmdTable.ExecuteNonQuery();
+            DcmdTable.ExecuteNonQuery();
             DeleteTable1 = "Delete From " + MyTableName + "H Where Format(date, 'yyyy/MM/dd')<'" + sDate.ToString("yyyy/MM/dd") + "'";
             DcmdTable = new OleDbCommand(DeleteTable1, conn);
-            i = DcmdTable.ExecuteNonQuery();
+            DcmdTable.ExecuteNonQuery();
             DeleteTable1 = "Delete From " + MyTableName + "M Where Format(date, 'yyyy/MM/dd')<'" + sDate.ToString("yyyy/MM/dd") + "'";
             DcmdTable = new OleDbCommand(DeleteTable1, conn);
-            i = DcmdTable.ExecuteNonQuery();
+            DcmdTable.ExecuteNonQuery();
             // The event purge has its own connection, opened and closed here. Only this step is
             // wrapped so that the connection always closes.
             EventConn.Open();
@@ -278,7 +278,7 @@ namespace DataOBJ
             DcmdTable = new OleDbCommand(DeleteTable1, EventConn);
             try
             {
-                i = DcmdTable.ExecuteNonQuery();
+                DcmdTable.ExecuteNonQuery();
             }
             finally
             {
@@ -358,22 +358,21 @@ namespace DataOBJ
             {
                // A failed per-second insert is swallowed, and the five-minute and hourly
                // aggregation still runs on whatever rows exist.
-               int j = cmd.ExecuteNonQuery();
+               cmd.ExecuteNonQuery();
             }
-            catch (Exception e)
+            catch
             {
-                Exception s = e;
             }
 
             // 存取5分鐘一筆資料(電表資訊等各項資訊採用5分鐘內資料之平均值)
             if ((Dt.Minute == 0 || Dt.Minute % 5 == 0) && Dt.Second == 0)
             {
                 // 平均電表等各項資訊採用5分鐘內資料
-                DateTime sDate = Convert.ToDateTime(Dt);
+                DateTime sDate = Dt;
                 // Window start is five minutes back. For Dt 10:15:00 this gives "…10:10".
                 sDate = sDate.AddMinutes(-5);
                 String sDt1 = sDate.ToString("yyyy/MM/dd HH:mm");
-                sDate = Convert.ToDateTime(Dt);
+                sDate = Dt;
                 // Window end is one minute back. For Dt 10:15:00 this gives "…10:14", so the
                 // window covers minutes 10 to 14 and not the current minute.
                 sDate = sDate.AddMinutes(-1);
@@ -481,16 +480,14 @@ namespace DataOBJ
                 else cmd.Parameters["@InputPowerC"].Value = Convert.ToDouble(ds.Tables[0].Rows[0][23]);
                 if (Convert.ToString(ds.Tables[0].Rows[0][24]) == "") cmd.Parameters["@InputPowerD"].Value = 0;
                 else cmd.Parameters["@InputPowerD"].Value = Convert.ToDouble(ds.Tables[0].Rows[0][24]);
-                int i = 0;
                 try
                 {
                     // An insert failure is caught and dropped, so the energy figures below are
                     // still computed.
-                    i = cmd.ExecuteNonQuery();
+                    cmd.ExecuteNonQuery();
                 }
-                catch (Exception e)
+                catch
                 {
-                    Exception s = e;
                 }
 
                 // 計算 Time 與 Total Output Power ，每5分鐘累積發電量 
@@ -514,7 +511,7 @@ namespace DataOBJ
             if (Dt.Minute == 0 && Dt.Second == 0)
                 {
                     // 平均電表等各項資訊採用1小時內資料
-                    DateTime sDate = Convert.ToDateTime(Dt);
+                    DateTime sDate = Dt;
                     // The previous clock hour is selected by its "yyyy/MM/dd HH" text. Dt 14:00:00
                     // selects every row labelled hour 13.
                     sDate = sDate.AddHours(-1);
@@ -616,9 +613,8 @@ namespace DataOBJ
                     try
                     {
                         cmd.ExecuteNonQuery();
-                    }catch(Exception e)
+                    }catch
                     {
-                        Exception s = e;
                     }
                      
 
@@ -661,10 +657,10 @@ namespace DataOBJ
             }
 
             // 平均電表等各項資訊採用5分鐘內資料
-            DateTime sDate = Convert.ToDateTime(Dtime);
+            DateTime sDate = Dtime;
             sDate = sDate.AddMinutes(-5);
             String sDt1 = sDate.ToString("yyyy/MM/dd HH:mm");
-            sDate = Convert.ToDateTime(Dtime);
+            sDate = Dtime;
             sDate = sDate.AddMinutes(-1);
             String sDt2 = sDate.ToString("yyyy/MM/dd HH:mm");
             // OutputPower is summed here, not averaged. Over a full five minutes of per-second
@@ -769,12 +765,11 @@ namespace DataOBJ
             if (Convert.ToString(ds.Tables[0].Rows[0][24]) == "") cmd.Parameters["@InputPowerD"].Value = 0;
             else cmd.Parameters["@InputPowerD"].Value = Convert.ToDouble(ds.Tables[0].Rows[0][24]);
             
-            int i = 0;
             try
             {
              
               // A failed insert is ignored; the energy query below still runs.
-              i = cmd.ExecuteNonQuery();
+              cmd.ExecuteNonQuery();
             }
             catch{} // 例外發電量 或 其他錯誤
 
@@ -812,10 +807,10 @@ namespace DataOBJ
         {
             // Returns the counter rise over the same five-minute window, without writing anything.
             // For a counter going from 1200 to 1203 inside the window, this gives 3.
-            DateTime sDate = Convert.ToDateTime(Dtime);
+            DateTime sDate = Dtime;
             sDate = sDate.AddMinutes(-5);
             String sDt1 = sDate.ToString("yyyy/MM/dd HH:mm");
-            sDate = Convert.ToDateTime(Dtime);
+            sDate = Dtime;
             sDate = sDate.AddMinutes(-1);
             String sDt2 = sDate.ToString("yyyy/MM/dd HH:mm");
            String selqry = "select Format(Date, \"yyyy/mm/dd HH\")&\":\"& Format(int(round(datepart('n',Date)/5,1))*5,\"00\") as [Time] ,(Max([TotalOutputPower])-Min([TotalOutputPower]) ) as [Total Output Power (Kwh)] FROM " + MyTableName;
@@ -858,7 +853,7 @@ namespace DataOBJ
 
 
             // 平均電表等各項資訊採用1小時內資料
-            DateTime sDate = Convert.ToDateTime(Dtime);
+            DateTime sDate = Dtime;
            sDate = sDate.AddHours(-1);
            String sDt1 = sDate.ToString("yyyy/MM/dd HH");
             // OutputPower is summed and the energy counter averaged, matching AddToBankM rather
@@ -1000,7 +995,7 @@ namespace DataOBJ
         {
             // Covers the previous clock hour. Dtime 14:00 reads hour 13 and returns the counter
             // rise, or 0 if nothing was produced.
-            DateTime sDate = Convert.ToDateTime(Dtime);
+            DateTime sDate = Dtime;
             sDate = sDate.AddHours(-1);
             String sDt1 = sDate.ToString("yyyy/MM/dd HH");
             String selqry = "select Format(Date, \"yyyy/mm/dd HH\")&\":\"& Format(int(round(datepart('n',date)/60,2))*60,\"00\") as [Time]  ,(Max([TotalOutputPower])-Min([TotalOutputPower]) ) as [Total Output Power (Kwh)] FROM " + MyTableName;
@@ -1082,7 +1077,7 @@ namespace DataOBJ
         {
             // Unlike ReceiveToData, this assigns directly, so it can lower TotalOutPower. Later
             // readings are again compared against this value.
-            TotalOutPower = Convert.ToSingle(TOPData);
+            TotalOutPower = TOPData;
         }
 
         // 清除資料，將數值初始化
